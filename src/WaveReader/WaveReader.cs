@@ -258,12 +258,11 @@ namespace WaveReader
                     // read the next chunk of data
                     var bytes = reader.ReadBytes(count);
 
-                    // A partial trailing sample is dropped and the position pulled back, so the
-                    // next call re-reads those bytes once the sample is complete. For 3-byte
+                    // A partial trailing sample is dropped and the position is not moved past it,
+                    // so the next call re-reads those bytes once the sample is complete. For 3-byte
                     // samples and 10 bytes read, 1 byte is dropped and 9 are used.
                     if (bytes.Length % this.bytesPerSample != 0)
                     {
-                        this.filePos[chIdx] -= bytes.Length % this.bytesPerSample;
                         Array.Resize(ref bytes, bytes.Length - bytes.Length % this.bytesPerSample);
                     }
 
