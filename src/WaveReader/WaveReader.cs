@@ -26,6 +26,7 @@ namespace WaveReader
         private WavHdrInfo[] wavInfo;
         private int bytesPerSample;
         private int numChs;
+        private bool muxed = true;
 
         public WaveReader(IApplication apx)
         {
@@ -91,7 +92,8 @@ namespace WaveReader
             var fileType = measurementRecorderSettings.SavedAcquisitionAudioType;
 
             this.fileNames.Clear();
-            if (fileType == RecordedAudioType.MuxedMono || fileType == RecordedAudioType.MuxedMultiChannel)
+            this.muxed = fileType == RecordedAudioType.MuxedMono || fileType == RecordedAudioType.MuxedMultiChannel;
+            if (this.muxed)
             {
                 // mux type is 1 file with extension .wav
                 var extension = Path.GetExtension(this.filePath);
@@ -148,7 +150,7 @@ namespace WaveReader
                 var valSavedChCount = this.APx == null ? this.numChs : this.APx.SignalPathSetup.InputChannelCount;
                 // A single file carries every channel interleaved; a file per channel carries one
                 // channel each.
-                int fileChCount = this.fileNames.Count == 1 ? valSavedChCount : 1;
+                int fileChCount = this.muxed ? valSavedChCount : 1;
 
                 if (this.numChs > valSavedChCount)
                 {
@@ -258,16 +260,16 @@ namespace WaveReader
                     // read the next chunk of data
                     var bytes = reader.ReadBytes(count);
 
-                    // A partial trailing sample is dropped and the position is not moved past it,
-                    // so the next call re-reads those bytes once the sample is complete. For 3-byte
-                    // samples and 10 bytes read, 1 byte is dropped and 9 are used.
-                    if (bytes.Length % this.bytesPerSample != 0)
+                    // A partial trailing frame is dropped and the position is not moved past it,
+                    // so the next call re-reads those bytes once the frame is complete. For 3-byte
+                    // samples of 2 channels and 10 bytes read, 4 bytes are dropped and 6 are used.
+                    if (bytes.Length % (this.bytesPerSample * fileChCount) != 0)
                     {
-                        Array.Resize(ref bytes, bytes.Length - bytes.Length % this.bytesPerSample);
+                        Array.Resize(ref bytes, bytes.Length - bytes.Length % (this.bytesPerSample * fileChCount));
                     }
 
-                    // The position advances only by whole samples consumed, keeping every later
-                    // read aligned to a sample boundary.
+                    // The position advances only by whole frames consumed, keeping every later
+                    // read aligned to a frame boundary.
                     this.filePos[chIdx] += bytes.Length;
 
                     var byteCountForSamples = 0;
@@ -275,6 +277,13 @@ namespace WaveReader
                     {
                         for (var j = 0; j < fileChCount; j++)
                         {
+                            // A muxed file may hold more channels than are read; the rest are skipped.
+                            if (chIdx + j >= this.numChs)
+                            {
+                                i += this.bytesPerSample;
+                                continue;
+                            }
+
                             if (samplesAll[chIdx + j] == null)
                             {
                                 // Sized from this chunk's byte count; for 2 channels of 3 bytes
@@ -300,16 +309,27 @@ namespace WaveReader
 
                 try
                 {
-                    // The output width is taken from the first channel; with nothing read it is
-                    // zero and the copy is skipped.
+                    // The output width is the fewest frames read on any channel; with nothing read it
+                    // is zero and the copy is skipped. Each file's position is moved back over the
+                    // frames it read past that, so the next call reads them again.
                     var len1 = samplesAll[0] != null ? samplesAll[0].Length : 0;
+                    for (chIdx = 0; chIdx < samplesAll.Length; chIdx++)
+                    {
+                        len1 = Math.Min(len1, samplesAll[chIdx] != null ? samplesAll[chIdx].Length : 0);
+                    }
+
+                    for (var f = 0; f < this.fileNames.Count; f++)
+                    {
+                        this.filePos[f] -= ((samplesAll[f * fileChCount] != null ? samplesAll[f * fileChCount].Length : 0) - len1) * this.bytesPerSample * fileChCount;
+                    }
+
                     newSampleData = new double[numChs, len1];
                     
                     if (newSampleData.GetLength(1) > 0)
                     {
                         for (chIdx = 0; chIdx < samplesAll.Length; chIdx++)
                         {
-                            var len = samplesAll[chIdx].Length;
+                            var len = len1;
                             for (int i = 0; i < len; i++)
                             {
                                 newSampleData[chIdx, i] = samplesAll[chIdx][i];

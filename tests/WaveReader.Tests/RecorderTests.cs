@@ -31,14 +31,16 @@ namespace WaveReader.Tests
         }
 
         [Theory]
-        [InlineData(RecordedAudioType.MuxedMultiChannel)]
-        [InlineData(RecordedAudioType.MonoPerChannel)]
-        public void StartMeasurementRecorder_ReadsTheRecordingWhileItIsWritten(RecordedAudioType type)
+        [InlineData(RecordedAudioType.MuxedMultiChannel, 2)]
+        [InlineData(RecordedAudioType.MonoPerChannel, 2)]
+        [InlineData(RecordedAudioType.MuxedMultiChannel, 1)]
+        [InlineData(RecordedAudioType.MonoPerChannel, 1)]
+        public void StartMeasurementRecorder_ReadsTheRecordingWhileItIsWritten(RecordedAudioType type, int numChs)
         {
             var reader = new WaveReader(this.Analyzer(2400, type));
-            reader.StartMeasurementRecorder("Signal Path1", "Measurement Recorder", 2);
+            reader.StartMeasurementRecorder("Signal Path1", "Measurement Recorder", numChs);
 
-            var read = new[] { new double[0], new double[0] };
+            var read = new double[numChs][].Select(_ => new double[0]).ToArray();
             for (var calls = 0; read[0].Length < 2400 && calls < 100; calls++)
             {
                 var block = reader.ReadSamples(Math.Min(500, 2400 - read[0].Length), 2000);
@@ -51,7 +53,7 @@ namespace WaveReader.Tests
             }
 
             Assert.True(File.Exists(Path.Combine(this.folder, type == RecordedAudioType.MonoPerChannel ? "rec_2.wav" : "rec.wav")));
-            Assert.Equal(Inputs(2400).SelectMany(x => x), read.SelectMany(x => x), (input, sample) => Math.Abs(input - sample) <= FullScale / 8388608);
+            Assert.Equal(Inputs(2400).Take(numChs).SelectMany(x => x), read.SelectMany(x => x), (input, sample) => Math.Abs(input - sample) <= FullScale / 8388608);
         }
 
         [Fact]
@@ -79,6 +81,25 @@ namespace WaveReader.Tests
             var path = Path.Combine(this.folder, "rec.wav");
             new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
             Assert.True(new FileInfo(path).Length < 16000 * 2 * 3);
+        }
+
+        [Fact]
+        public void ReadSamples_GivesEveryChannelOnlyTheFramesThatAllItsFilesHold()
+        {
+            var app = this.Analyzer(800, RecordedAudioType.MonoPerChannel);
+            var reader = new WaveReader(app);
+            reader.StartMeasurementRecorder("Signal Path1", "Measurement Recorder", 2);
+            Assert.Equal(800, reader.ReadSamples(800, 2000).Samples.GetLength(1));
+            app.CancelOperation();
+
+            // A quarter of full scale in 24 bits, 0x200000, on the second channel first.
+            var appended = Enumerable.Repeat(new byte[] { 0, 0, 0x20 }, 100).SelectMany(x => x).ToArray();
+            File.AppendAllBytes(Path.Combine(this.folder, "rec_2.wav"), appended);
+            Assert.False(reader.ReadSamples(100, 1000).HasSamples);
+            File.AppendAllBytes(Path.Combine(this.folder, "rec_1.wav"), new byte[300]);
+            var block = reader.ReadSamples(100, 1000).Samples;
+
+            Assert.Equal(Enumerable.Repeat(0.0, 100).Concat(Enumerable.Repeat(FullScale / 4, 100)), block.Cast<double>());
         }
     }
 }

@@ -78,24 +78,26 @@ namespace WaveReader.Tests
             Assert.False(reader.ReadSamples(200, 1000).HasSamples);
         }
 
-        [Fact]
-        public void ReadSamples_ReadsAPartialSampleAgainOnceItIsComplete()
+        [Theory]
+        [InlineData(1, 2)]
+        [InlineData(2, 3)]
+        public void ReadSamples_ReadsAPartialFrameAgainOnceItIsComplete(int numChs, int cut)
         {
-            var path = WriteWav(Path.Combine(this.folder, "a.wav"), 24, 1, 200, false, new[] { 1.0 }, Enumerable.Range(0, 100).ToArray());
+            var path = WriteWav(Path.Combine(this.folder, "a.wav"), 24, numChs, 200, false, Enumerable.Repeat(1.0, numChs).ToArray(), Enumerable.Range(0, 100).ToArray());
             var bytes = File.ReadAllBytes(path);
-            File.WriteAllBytes(path, bytes[..^2]);
+            File.WriteAllBytes(path, bytes[..^cut]);
             var reader = WaveReader.GetFileInfo(path).CreateReader();
 
             var first = reader.ReadSamples(100, 1000);
             using (var file = new FileStream(path, FileMode.Append))
             {
-                file.Write(bytes[^2..]);
-                file.Write(new byte[300]);
+                file.Write(bytes[^cut..]);
+                file.Write(new byte[600]);
             }
             var second = reader.ReadSamples(100, 1000);
 
-            Assert.Equal(99, first.Samples.Length);
-            Assert.Equal(99 / 8388608.0, second.Samples[0, 0]);
+            Assert.Equal(100 - numChs, first.Samples.Length);
+            Assert.Equal((100 - numChs) / 8388608.0, second.Samples[0, 0]);
         }
     }
 }
