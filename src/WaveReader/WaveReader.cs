@@ -141,6 +141,7 @@ namespace WaveReader
 
         public SampleData ReadSamples(int numSamples, int timeoutInMs)
         {
+            FileStream fs = null;
             try
             {
                 // Each call reads at most 65536 frames per channel.
@@ -188,7 +189,7 @@ namespace WaveReader
                         }
                     }
 
-                    var fs = InitializeStream(fileName, out reader);
+                    fs = InitializeStream(fileName, out reader);
 
                     if (this.filePos[chIdx] == 0)
                     {
@@ -344,8 +345,13 @@ namespace WaveReader
 
                 return new SampleData(newSampleData, this.wavInfo[0].SampleRate);
             }
-            catch (Exception exc)
+            catch (Exception)
             {
+                if (fs != null)
+                {
+                    fs.Dispose();
+                }
+
                 if (this.APx != null)
                 {
                     this.APx.CancelOperation();
@@ -353,7 +359,7 @@ namespace WaveReader
 
                 // Any failure cancels the running operation on the application before it is
                 // rethrown.
-                throw new Exception(exc.Message);
+                throw;
             }
         }
 

@@ -75,7 +75,7 @@ namespace WaveReader.Tests
             var reader = new WaveReader(this.Analyzer(16000));
             reader.StartMeasurementRecorder("Signal Path1", "Measurement Recorder", 3);
 
-            Assert.Equal("Number of channels does not match.", Assert.Throws<Exception>(() => reader.ReadSamples(100, 1000)).Message);
+            Assert.Equal("Number of channels does not match.", Assert.Throws<APException>(() => reader.ReadSamples(100, 1000)).Message);
 
             // The file opens for this reader alone only once the recorder has closed it.
             var path = Path.Combine(this.folder, "rec.wav");
