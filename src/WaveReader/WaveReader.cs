@@ -134,8 +134,8 @@ namespace WaveReader
         private static FileStream InitializeStream(string fileName, out BinaryReader reader)
         {
             // FileShare.ReadWrite lets the file be read while the recorder is still writing it.
-            var fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
-            reader = new System.IO.BinaryReader(fs);
+            var fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            reader = new BinaryReader(fs);
             return fs;
         }
 
@@ -148,12 +148,12 @@ namespace WaveReader
                 numSamples = Math.Min(numSamples, 65536);
                 int chIdx = 0;
 
-                var valSavedChCount = this.APx == null ? this.numChs : this.APx.SignalPathSetup.InputChannelCount;
+                var savedChCount = this.APx == null ? this.numChs : this.APx.SignalPathSetup.InputChannelCount;
                 // A single file carries every channel interleaved; a file per channel carries one
                 // channel each.
-                int fileChCount = this.muxed ? valSavedChCount : 1;
+                int fileChCount = this.muxed ? savedChCount : 1;
 
-                if (this.numChs > valSavedChCount)
+                if (this.numChs > savedChCount)
                 {
                     throw new APException(Resources.NumChannelsError, APError.ERR_ArgumentOutOfRange);
                 }
@@ -230,7 +230,7 @@ namespace WaveReader
                             // An exclusive open fails with IOException while the recorder still
                             // holds the file, so success here means writing has finished and
                             // whatever remains can be read.
-                            new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None).Close();
+                            new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.None).Close();
                             break; // there is enough to read now
                         }
                         catch (IOException)
@@ -273,7 +273,7 @@ namespace WaveReader
                     // read aligned to a frame boundary.
                     this.filePos[chIdx] += bytes.Length;
 
-                    var byteCountForSamples = 0;
+                    var frameIdx = 0;
                     for (var i = 0; i < bytes.Length;)
                     {
                         for (var j = 0; j < fileChCount; j++)
@@ -293,13 +293,13 @@ namespace WaveReader
                             }
 
                             // Frames are interleaved, so j walks the channels of one frame and i
-                            // advances by one sample each time; byteCountForSamples is the frame
+                            // advances by one sample each time; frameIdx is the frame
                             // index. A per-channel file has fileChCount 1 and fills only
                             // samplesAll[chIdx].
-                            samplesAll[chIdx + j][byteCountForSamples] = ConvertPcmBytesToDouble(bytes, this.bytesPerSample, i) * wavInfo[chIdx].AnalogScalingFactors[j];
+                            samplesAll[chIdx + j][frameIdx] = ConvertPcmBytesToDouble(bytes, this.bytesPerSample, i) * wavInfo[chIdx].AnalogScalingFactors[j];
                             i += this.bytesPerSample;
                         }
-                        byteCountForSamples++;
+                        frameIdx++;
                     }
 
                     chIdx++;
@@ -313,24 +313,23 @@ namespace WaveReader
                     // The output width is the fewest frames read on any channel; with nothing read it
                     // is zero and the copy is skipped. Each file's position is moved back over the
                     // frames it read past that, so the next call reads them again.
-                    var len1 = samplesAll[0] != null ? samplesAll[0].Length : 0;
+                    var len = samplesAll[0] != null ? samplesAll[0].Length : 0;
                     for (chIdx = 0; chIdx < samplesAll.Length; chIdx++)
                     {
-                        len1 = Math.Min(len1, samplesAll[chIdx] != null ? samplesAll[chIdx].Length : 0);
+                        len = Math.Min(len, samplesAll[chIdx] != null ? samplesAll[chIdx].Length : 0);
                     }
 
                     for (var f = 0; f < this.fileNames.Count; f++)
                     {
-                        this.filePos[f] -= ((samplesAll[f * fileChCount] != null ? samplesAll[f * fileChCount].Length : 0) - len1) * this.bytesPerSample * fileChCount;
+                        this.filePos[f] -= ((samplesAll[f * fileChCount] != null ? samplesAll[f * fileChCount].Length : 0) - len) * this.bytesPerSample * fileChCount;
                     }
 
-                    newSampleData = new double[numChs, len1];
+                    newSampleData = new double[numChs, len];
                     
                     if (newSampleData.GetLength(1) > 0)
                     {
                         for (chIdx = 0; chIdx < samplesAll.Length; chIdx++)
                         {
-                            var len = len1;
                             for (int i = 0; i < len; i++)
                             {
                                 newSampleData[chIdx, i] = samplesAll[chIdx][i];
