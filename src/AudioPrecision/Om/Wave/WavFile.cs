@@ -205,8 +205,6 @@ namespace AudioPrecision.Om.Wave
 
         private static WavHdrInfo ParseExtensibleWaveHeader(ProgressTrackingBinaryReader reader, int chunkDataSize)
         {
-            const byte BIT_1 = 1;
-
             if (chunkDataSize < 40)
             {
                 throw new Exception("InvalidWaveformFile");
@@ -237,9 +235,9 @@ namespace AudioPrecision.Om.Wave
                     // chunk that follow the base 16; larger extensible chunks are not skipped.
                     reader.SkipBytes(8); // cbSize, validBitsPerSample, channelMask
                     byte[] guid = reader.ReadBytes(16);
-                    // Only the first GUID byte is checked; a value of 1 is what PCM subformat
-                    // GUIDs have there.
-                    if (guid[0] != BIT_1)
+                    // Only the first GUID byte is checked; PCM subformat GUIDs begin with the PCM
+                    // format code.
+                    if (guid[0] != FORMAT_CODE_PCM)
                     {
                         throw new Exception("Unsupported SubFormat value(0x" + guid[0].ToString("X2") + ")");
                     }
@@ -502,7 +500,7 @@ namespace AudioPrecision.Om.Wave
             else if (bitsPerSample == 24)
             {
                 // Shifting left then arithmetic right by 8 copies bit 23 into the top byte.
-                value = (Int32)((value << 8) >> 8);
+                value = (value << 8) >> 8;
             }
 
             return value;
@@ -513,7 +511,7 @@ namespace AudioPrecision.Om.Wave
         /// </summary>
         public double GetCarrierSampleRate()
         {
-            return (double)this.sampleRate;
+            return this.sampleRate;
         }
     }
 
