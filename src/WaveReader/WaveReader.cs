@@ -293,9 +293,8 @@ namespace WaveReader
                             }
 
                             // Frames are interleaved, so j walks the channels of one frame and i
-                            // advances by one sample each time; frameIdx is the frame
-                            // index. A per-channel file has fileChCount 1 and fills only
-                            // samplesAll[chIdx].
+                            // advances by one sample each time. A per-channel file has fileChCount
+                            // 1 and fills only samplesAll[chIdx].
                             samplesAll[chIdx + j][frameIdx] = ConvertPcmBytesToDouble(bytes, this.bytesPerSample, i) * wavInfo[chIdx].AnalogScalingFactors[j];
                             i += this.bytesPerSample;
                         }
